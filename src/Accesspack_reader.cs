@@ -1,0 +1,347 @@
+using System;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
+
+namespace Accespack_Reader
+{
+    [DesignerGenerated]
+    public class Accesspack_reader : System.ServiceProcess.ServiceBase
+    {
+        private const int modeCASWA = 0;
+        private const int modeSchlumberger = 1;
+        private const int modeSchlumberger4K = 2;
+        private const int modeSchlumbergerTemp = 3;
+        private const string MMS32 = "%WinDir%\\system32\\macromed\\flash\\mms.cfg";
+        private const string MMS64 = "%WinDir%\\sysWOW64\\macromed\\flash\\mms.cfg";
+
+        private object foo;
+        private object logfile;
+        private bool connected;
+        private Timer t;
+        private Timer t2;
+        private TcpListener servSocket;
+        private NetworkStream ns;
+        private TcpClient clientSocket;
+        private string cardserial;
+        private Thread con_mgr;
+        private bool threadRunning;
+        private Thread con_hndl;
+        private int mode;
+        private System.ComponentModel.IContainer components;
+
+        public Accesspack_reader()
+        {
+            servSocket = new TcpListener(IPAddress.Loopback, 1234);
+            mode = modeCASWA;
+            InitializeComponent();
+        }
+
+        public void Respond(NetworkStream ns, string msg)
+        {
+            byte[] b = new byte[101];
+            try
+            {
+                b = Encoding.ASCII.GetBytes(msg);
+                ns.Write(b, 0, b.Length);
+                ns.Flush();
+            }
+            catch (Exception e)
+            {
+                ProjectData.SetProjectError(e);
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        public void Wait4Connection()
+        {
+            connected = false;
+            servSocket.Start();
+            threadRunning = false;
+            while (true)
+            {
+                clientSocket = servSocket.AcceptTcpClient();
+                clientSocket.ReceiveBufferSize = 2000;
+                if (threadRunning)
+                {
+                    ns.Close();
+                    con_hndl.Abort();
+                }
+                ns = clientSocket.GetStream();
+                con_hndl = new Thread(new ThreadStart(HandleConnection));
+                con_hndl.IsBackground = true;
+                con_hndl.Start();
+                threadRunning = true;
+            }
+        }
+
+        public void HandleConnection()
+        {
+            string text = default(string);
+            rfid.AuthObj ao = default(rfid.AuthObj);
+            byte[] array = new byte[2001];
+            int num;
+            string text2;
+            string text3;
+            bool flag = true;
+            mode = modeCASWA;
+            text2 = "";
+            text3 = "";
+            while (flag)
+            {
+                try
+                {
+                    num = 0;
+                    do
+                    {
+                        array[num] = 0;
+                        checked
+                        {
+                            num++;
+                        }
+                    }
+                    while (num <= 2000);
+                    if (ns.Read(array, 0, clientSocket.ReceiveBufferSize) == 0)
+                    {
+                        flag = false;
+                        continue;
+                    }
+                    for (int i = 0; array[i] > 0; i = checked(i + 1))
+                    {
+                        text += Conversions.ToString(Strings.Chr((int)array[i]));
+                    }
+                    if (Strings.InStr(text, "<policy-file-request/>") != 0)
+                    {
+                        Respond(ns, "<cross-domain-policy> <allow-access-from domain=\"*\" to-ports=\"1234\"/> </cross-domain-policy>");
+                        flag = false;
+                        continue;
+                    }
+                    if (Strings.InStr(text, "\r") != 0)
+                    {
+                        string[] array2 = text.Split(new char[1] { ',' });
+                        string text4 = array2[0].Trim();
+                        switch (text4)
+                        {
+                            case "M0":
+                                mode = modeCASWA;
+                                Respond(ns, "OK");
+                                break;
+                            case "M1":
+                                mode = modeSchlumberger;
+                                Respond(ns, "OK");
+                                break;
+                            case "R":
+                                if (rfid.ReadObject(checked((short)Math.Round(Conversion.Val(array2[1].Trim()))), ref ao) == 0)
+                                {
+                                    Respond(ns, (ao.Type != 0) ? (ao.ID + "," + ao.Type.ToString() + "," + ao.Expires + "\r\n") : "#Empty\r\n");
+                                }
+                                else
+                                {
+                                    Respond(ns, "#Error\r\n");
+                                }
+                                break;
+                            case "E":
+                                ao.ID = "";
+                                ao.Type = 0;
+                                ao.Expires = "";
+                                Respond(ns, (rfid.WriteObject(checked((short)Math.Round(Conversion.Val(array2[1]))), ao)) ? "OK\r\n" : "#Error\r\n");
+                                break;
+                            case "G":
+                                Respond(ns, rfid.getGIN() + "\r\n");
+                                break;
+                            case "W":
+                                ao.ID = array2[2].Trim();
+                                ao.Type = checked((byte)Math.Round(Conversion.Val(array2[3].Trim())));
+                                ao.Expires = array2[4].Trim();
+                                Respond(ns, (rfid.WriteObject(checked((short)Math.Round(Conversion.Val(array2[1].Trim()))), ao)) ? "#WOK\r\n" : "#Error\r\n");
+                                break;
+                            case "S":
+                                text2 = rfid.GetCardSerial();
+                                if (Operators.CompareString(text2, text3, TextCompare: false) != 0)
+                                {
+                                    if (rfid.checkpki())
+                                    {
+                                        if (rfid.check4K())
+                                        {
+                                            mode = modeSchlumberger4K;
+                                        }
+                                        else
+                                        {
+                                            rfid.setMode(modeSchlumberger);
+                                            rfid.ReadObject((short)0, ref ao);
+                                            mode = ((!(ao.ID.Trim().Length == 1 & ao.Expires.Trim().Length == 0) || ao.Type != 1) ? modeSchlumberger : modeSchlumbergerTemp);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        mode = modeCASWA;
+                                    }
+                                    rfid.setMode(checked((byte)mode));
+                                    text3 = text2;
+                                }
+                                Respond(ns, "#SN:" + text2 + "\r\n");
+                                break;
+                            case "C":
+                                if (rfid.Connect2Reader(mode))
+                                {
+                                    Respond(ns, "OK");
+                                    flag = true;
+                                }
+                                else
+                                {
+                                    Respond(ns, "#Error\r\n");
+                                    flag = false;
+                                }
+                                break;
+                            case "D":
+                                ns.Close();
+                                ns.Dispose();
+                                clientSocket.Close();
+                                flag = false;
+                                break;
+                            case "B":
+                                rfid.rf_beep(0, checked((byte)Math.Round(Conversion.Val(array2[1].Trim()))));
+                                break;
+                            case "V":
+                                Respond(ns, "4.2\r\n");
+                                break;
+                            case "m":
+                                Respond(ns, Conversions.ToString(rfid.getMapMode()) + "\r\n");
+                                break;
+                        }
+                        text = "";
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ProjectData.SetProjectError(ex);
+                    text = "";
+                    ProjectData.ClearProjectError();
+                }
+            }
+            threadRunning = false;
+            ns.Close();
+            clientSocket.Close();
+            con_hndl.Abort();
+        }
+
+        private void ConnectTimer(object stateinfo)
+        {
+            if (!connected)
+            {
+                cardserial = "";
+                connected = rfid.Connect2Reader(modeCASWA);
+            }
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            servSocket.Start();
+            con_mgr = new Thread(new ThreadStart(Wait4Connection));
+            con_mgr.IsBackground = true;
+            con_mgr.Start();
+            setPerms();
+        }
+
+        protected override void OnStop()
+        {
+            if (threadRunning)
+            {
+                ns.Close();
+                con_hndl.Abort();
+            }
+            con_mgr.Abort();
+        }
+
+        private void TimerFired(object sender, EventArgs e)
+        {
+            if (!connected)
+            {
+                connected = rfid.Connect2Reader(modeCASWA);
+            }
+        }
+
+        private void setPerms()
+        {
+            string path32 = Environment.ExpandEnvironmentVariables(MMS32);
+            string path64 = Environment.ExpandEnvironmentVariables(MMS64);
+            if (System.IO.File.Exists(path32))
+            {
+                try
+                {
+                    System.IO.StreamWriter writer = new System.IO.StreamWriter(path32, false);
+                    writer.WriteLine("AVHardwareDisable=1");
+                    writer.WriteLine("AllowUserLocalTrust=0");
+                    writer.WriteLine("AutoUpdateDisable=0");
+                    writer.WriteLine("DisableProductDownload=0");
+                    writer.WriteLine("DisableSockets=1");
+                    writer.WriteLine("EnableSocketsTo=localhost");
+                    writer.WriteLine("LegacyDomainMatching=0");
+                    writer.WriteLine("RTMFPP2PDisable=1");
+                    writer.WriteLine("ThirdPartyStorage=0");
+                    writer.Close();
+                }
+                catch (Exception e)
+                {
+                    ProjectData.SetProjectError(e);
+                    ProjectData.ClearProjectError();
+                }
+            }
+            if (System.IO.File.Exists(path64))
+            {
+                try
+                {
+                    System.IO.StreamWriter writer2 = new System.IO.StreamWriter(path64, false);
+                    writer2.WriteLine("AVHardwareDisable=1");
+                    writer2.WriteLine("AllowUserLocalTrust=0");
+                    writer2.WriteLine("AutoUpdateDisable=0");
+                    writer2.WriteLine("DisableProductDownload=0");
+                    writer2.WriteLine("DisableSockets=1");
+                    writer2.WriteLine("EnableSocketsTo=localhost");
+                    writer2.WriteLine("LegacyDomainMatching=0");
+                    writer2.WriteLine("RTMFPP2PDisable=1");
+                    writer2.WriteLine("ThirdPartyStorage=0");
+                    writer2.Close();
+                }
+                catch (Exception e)
+                {
+                    ProjectData.SetProjectError(e);
+                    ProjectData.ClearProjectError();
+                }
+            }
+        }
+
+        [DebuggerNonUserCode]
+        protected override void Dispose(bool disposing)
+        {
+            try
+            {
+                if (disposing && components != null)
+                {
+                    components.Dispose();
+                }
+            }
+            finally
+            {
+                base.Dispose(disposing);
+            }
+        }
+
+        [MTAThread]
+        [DebuggerNonUserCode]
+        public static void Main()
+        {
+            System.ServiceProcess.ServiceBase.Run(new System.ServiceProcess.ServiceBase[] { new Accesspack_reader() });
+        }
+
+        [DebuggerStepThrough]
+        private void InitializeComponent()
+        {
+            ServiceName = "Accesspack_reader";
+        }
+    }
+}
