@@ -105,7 +105,7 @@ namespace Accespack_Reader
                         }
                     }
                     while (num <= 2000);
-                    if (ns.Read(array, 0, clientSocket.ReceiveBufferSize) == 0)
+                    if (ns.Read(array, 0, array.Length - 1) == 0)
                     {
                         flag = false;
                         continue;
