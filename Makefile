@@ -18,4 +18,4 @@ run: build
 	MASTERRD_CARD=$(CURDIR)/$(BIN)/card.mfd mono-service --no-daemon -l:$(BIN)/service.lock $(BIN)/Accespack_Reader.exe
 
 test: stubs/libMasterRD.so
-	dotnet test tests
+	dotnet test tests --blame-hang-timeout 2m --blame-hang-dump-type none
