@@ -81,6 +81,9 @@ namespace Accespack_Reader
 
         public void HandleConnection()
         {
+            NetworkStream ns = this.ns;
+            TcpClient clientSocket = this.clientSocket;
+            Thread con_hndl = this.con_hndl;
             string text = default(string);
             rfid.AuthObj ao = default(rfid.AuthObj);
             byte[] array = new byte[2001];
