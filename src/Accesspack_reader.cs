@@ -219,6 +219,12 @@ namespace Accespack_Reader
                         text = "";
                     }
                 }
+                catch (System.IO.IOException ex) when (ns.CanRead)
+                {
+                    ProjectData.SetProjectError(ex);
+                    flag = false;
+                    ProjectData.ClearProjectError();
+                }
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
