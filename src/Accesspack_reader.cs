@@ -84,50 +84,50 @@ namespace Accespack_Reader
             NetworkStream ns = this.ns;
             TcpClient clientSocket = this.clientSocket;
             Thread con_hndl = this.con_hndl;
-            string text = default(string);
+            string request = default(string);
             rfid.AuthObj ao = default(rfid.AuthObj);
-            byte[] array = new byte[2001];
+            byte[] buffer = new byte[2001];
             int num;
-            string text2;
-            string text3;
-            bool flag = true;
+            string serial;
+            string lastSerial;
+            bool keepOpen = true;
             mode = modeCASWA;
-            text2 = "";
-            text3 = "";
-            while (flag)
+            serial = "";
+            lastSerial = "";
+            while (keepOpen)
             {
                 try
                 {
                     num = 0;
                     do
                     {
-                        array[num] = 0;
+                        buffer[num] = 0;
                         checked
                         {
                             num++;
                         }
                     }
                     while (num <= 2000);
-                    if (ns.Read(array, 0, array.Length - 1) == 0)
+                    if (ns.Read(buffer, 0, buffer.Length - 1) == 0)
                     {
-                        flag = false;
+                        keepOpen = false;
                         continue;
                     }
-                    for (int i = 0; array[i] > 0; i = checked(i + 1))
+                    for (int i = 0; buffer[i] > 0; i = checked(i + 1))
                     {
-                        text += Conversions.ToString(Strings.Chr((int)array[i]));
+                        request += Conversions.ToString(Strings.Chr((int)buffer[i]));
                     }
-                    if (Strings.InStr(text, "<policy-file-request/>") != 0)
+                    if (Strings.InStr(request, "<policy-file-request/>") != 0)
                     {
                         Respond(ns, "<cross-domain-policy> <allow-access-from domain=\"*\" to-ports=\"1234\"/> </cross-domain-policy>");
-                        flag = false;
+                        keepOpen = false;
                         continue;
                     }
-                    if (Strings.InStr(text, "\r") != 0)
+                    if (Strings.InStr(request, "\r") != 0)
                     {
-                        string[] array2 = text.Split(new char[1] { ',' });
-                        string text4 = array2[0].Trim();
-                        switch (text4)
+                        string[] fields = request.Split(new char[1] { ',' });
+                        string command = fields[0].Trim();
+                        switch (command)
                         {
                             case "M0":
                                 mode = modeCASWA;
@@ -138,7 +138,7 @@ namespace Accespack_Reader
                                 Respond(ns, "OK");
                                 break;
                             case "R":
-                                if (rfid.ReadObject(checked((short)Math.Round(Conversion.Val(array2[1].Trim()))), ref ao) == 0)
+                                if (rfid.ReadObject(checked((short)Math.Round(Conversion.Val(fields[1].Trim()))), ref ao) == 0)
                                 {
                                     Respond(ns, (ao.Type != 0) ? (ao.ID + "," + ao.Type.ToString() + "," + ao.Expires + "\r\n") : "#Empty\r\n");
                                 }
@@ -151,20 +151,20 @@ namespace Accespack_Reader
                                 ao.ID = "";
                                 ao.Type = 0;
                                 ao.Expires = "";
-                                Respond(ns, (rfid.WriteObject(checked((short)Math.Round(Conversion.Val(array2[1]))), ao)) ? "OK\r\n" : "#Error\r\n");
+                                Respond(ns, (rfid.WriteObject(checked((short)Math.Round(Conversion.Val(fields[1]))), ao)) ? "OK\r\n" : "#Error\r\n");
                                 break;
                             case "G":
                                 Respond(ns, rfid.getGIN() + "\r\n");
                                 break;
                             case "W":
-                                ao.ID = array2[2].Trim();
-                                ao.Type = checked((byte)Math.Round(Conversion.Val(array2[3].Trim())));
-                                ao.Expires = array2[4].Trim();
-                                Respond(ns, (rfid.WriteObject(checked((short)Math.Round(Conversion.Val(array2[1].Trim()))), ao)) ? "#WOK\r\n" : "#Error\r\n");
+                                ao.ID = fields[2].Trim();
+                                ao.Type = checked((byte)Math.Round(Conversion.Val(fields[3].Trim())));
+                                ao.Expires = fields[4].Trim();
+                                Respond(ns, (rfid.WriteObject(checked((short)Math.Round(Conversion.Val(fields[1].Trim()))), ao)) ? "#WOK\r\n" : "#Error\r\n");
                                 break;
                             case "S":
-                                text2 = rfid.GetCardSerial();
-                                if (Operators.CompareString(text2, text3, TextCompare: false) != 0)
+                                serial = rfid.GetCardSerial();
+                                if (Operators.CompareString(serial, lastSerial, TextCompare: false) != 0)
                                 {
                                     if (rfid.checkpki())
                                     {
@@ -184,30 +184,30 @@ namespace Accespack_Reader
                                         mode = modeCASWA;
                                     }
                                     rfid.setMode(checked((byte)mode));
-                                    text3 = text2;
+                                    lastSerial = serial;
                                 }
-                                Respond(ns, "#SN:" + text2 + "\r\n");
+                                Respond(ns, "#SN:" + serial + "\r\n");
                                 break;
                             case "C":
                                 if (rfid.Connect2Reader(mode))
                                 {
                                     Respond(ns, "OK");
-                                    flag = true;
+                                    keepOpen = true;
                                 }
                                 else
                                 {
                                     Respond(ns, "#Error\r\n");
-                                    flag = false;
+                                    keepOpen = false;
                                 }
                                 break;
                             case "D":
                                 ns.Close();
                                 ns.Dispose();
                                 clientSocket.Close();
-                                flag = false;
+                                keepOpen = false;
                                 break;
                             case "B":
-                                rfid.rf_beep(0, checked((byte)Math.Round(Conversion.Val(array2[1].Trim()))));
+                                rfid.rf_beep(0, checked((byte)Math.Round(Conversion.Val(fields[1].Trim()))));
                                 break;
                             case "V":
                                 Respond(ns, "4.2\r\n");
@@ -216,19 +216,19 @@ namespace Accespack_Reader
                                 Respond(ns, Conversions.ToString(rfid.getMapMode()) + "\r\n");
                                 break;
                         }
-                        text = "";
+                        request = "";
                     }
                 }
                 catch (System.IO.IOException ex) when (ns.CanRead)
                 {
                     ProjectData.SetProjectError(ex);
-                    flag = false;
+                    keepOpen = false;
                     ProjectData.ClearProjectError();
                 }
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    text = "";
+                    request = "";
                     ProjectData.ClearProjectError();
                 }
             }
