@@ -43,10 +43,9 @@ namespace Accespack_Reader
 
         public void Respond(NetworkStream ns, string msg)
         {
-            byte[] b = new byte[101];
             try
             {
-                b = Encoding.ASCII.GetBytes(msg);
+                byte[] b = Encoding.ASCII.GetBytes(msg);
                 ns.Write(b, 0, b.Length);
                 ns.Flush();
             }
@@ -84,7 +83,7 @@ namespace Accespack_Reader
             NetworkStream ns = this.ns;
             TcpClient clientSocket = this.clientSocket;
             Thread con_hndl = this.con_hndl;
-            string request = default(string);
+            string request = "";
             rfid.AuthObj ao = default(rfid.AuthObj);
             byte[] buffer = new byte[2001];
             int num;
@@ -115,7 +114,7 @@ namespace Accespack_Reader
                     }
                     for (int i = 0; buffer[i] > 0; i = checked(i + 1))
                     {
-                        request += Conversions.ToString(Strings.Chr((int)buffer[i]));
+                        request += Conversions.ToString(Strings.Chr(buffer[i]));
                     }
                     if (Strings.InStr(request, "<policy-file-request/>") != 0)
                     {
@@ -125,9 +124,8 @@ namespace Accespack_Reader
                     }
                     if (Strings.InStr(request, "\r") != 0)
                     {
-                        string[] fields = request.Split(new char[1] { ',' });
-                        string command = fields[0].Trim();
-                        switch (command)
+                        string[] fields = request.Split(',');
+                        switch (fields[0].Trim())
                         {
                             case "M0":
                                 mode = modeCASWA;
@@ -175,7 +173,7 @@ namespace Accespack_Reader
                                         else
                                         {
                                             rfid.setMode(modeSchlumberger);
-                                            rfid.ReadObject((short)0, ref ao);
+                                            rfid.ReadObject(0, ref ao);
                                             mode = ((!(ao.ID.Trim().Length == 1 & ao.Expires.Trim().Length == 0) || ao.Type != 1) ? modeSchlumberger : modeSchlumbergerTemp);
                                         }
                                     }
