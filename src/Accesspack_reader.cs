@@ -86,7 +86,6 @@ namespace Accespack_Reader
             string request = "";
             rfid.AuthObj ao = default(rfid.AuthObj);
             byte[] buffer = new byte[2001];
-            int num;
             string serial;
             string lastSerial;
             bool keepOpen = true;
@@ -97,16 +96,10 @@ namespace Accespack_Reader
             {
                 try
                 {
-                    num = 0;
-                    do
+                    for (int num = 0; num < buffer.Length; num = checked(num + 1))
                     {
                         buffer[num] = 0;
-                        checked
-                        {
-                            num++;
-                        }
                     }
-                    while (num <= 2000);
                     if (ns.Read(buffer, 0, buffer.Length - 1) == 0)
                     {
                         keepOpen = false;
@@ -174,7 +167,7 @@ namespace Accespack_Reader
                                         {
                                             rfid.setMode(modeSchlumberger);
                                             rfid.ReadObject(0, ref ao);
-                                            mode = ((!(ao.ID.Trim().Length == 1 & ao.Expires.Trim().Length == 0) || ao.Type != 1) ? modeSchlumberger : modeSchlumbergerTemp);
+                                            mode = (ao.ID.Trim().Length == 1 & ao.Expires.Trim().Length == 0 & ao.Type == 1) ? modeSchlumbergerTemp : modeSchlumberger;
                                         }
                                     }
                                     else
