@@ -86,12 +86,10 @@ namespace Accespack_Reader
             string request = "";
             rfid.AuthObj ao = default(rfid.AuthObj);
             byte[] buffer = new byte[2001];
-            string serial;
-            string lastSerial;
+            string serial = "";
+            string lastSerial = "";
             bool keepOpen = true;
             mode = modeCASWA;
-            serial = "";
-            lastSerial = "";
             while (keepOpen)
             {
                 try
@@ -142,7 +140,7 @@ namespace Accespack_Reader
                                 ao.ID = "";
                                 ao.Type = 0;
                                 ao.Expires = "";
-                                Respond(ns, (rfid.WriteObject(checked((short)Math.Round(Conversion.Val(fields[1]))), ao)) ? "OK\r\n" : "#Error\r\n");
+                                Respond(ns, rfid.WriteObject(checked((short)Math.Round(Conversion.Val(fields[1]))), ao) ? "OK\r\n" : "#Error\r\n");
                                 break;
                             case "G":
                                 Respond(ns, rfid.getGIN() + "\r\n");
@@ -151,7 +149,7 @@ namespace Accespack_Reader
                                 ao.ID = fields[2].Trim();
                                 ao.Type = checked((byte)Math.Round(Conversion.Val(fields[3].Trim())));
                                 ao.Expires = fields[4].Trim();
-                                Respond(ns, (rfid.WriteObject(checked((short)Math.Round(Conversion.Val(fields[1].Trim()))), ao)) ? "#WOK\r\n" : "#Error\r\n");
+                                Respond(ns, rfid.WriteObject(checked((short)Math.Round(Conversion.Val(fields[1].Trim()))), ao) ? "#WOK\r\n" : "#Error\r\n");
                                 break;
                             case "S":
                                 serial = rfid.GetCardSerial();

@@ -1,6 +1,4 @@
 using System.ComponentModel;
-using System.ComponentModel.Design;
-using System.Configuration;
 using System.ServiceProcess;
 using System.Configuration.Install;
 
